@@ -13,7 +13,7 @@ public sealed record ConvertSettings
     public const int MinSize = 16;
     public const int MaxSize = 1024;
 
-    public PresetKind Preset { get; init; } = PresetKind.Preset128;
+    public PresetKind Preset { get; init; } = PresetKind.Vk01;
     public int CustomWidth { get; init; } = 128;
     public int CustomHeight { get; init; } = 160;
     public OrientationMode Orientation { get; init; } = OrientationMode.Landscape;
@@ -29,8 +29,8 @@ public sealed record ConvertSettings
     /// <summary>VK WIDTH/HEIGHT 相当（短辺・長辺）。回転前の表示サイズ。</summary>
     public (int W, int H) PortraitSize()
     {
-        // Preset128 ignores CustomWidth and CustomHeight entirely.
-        var (w, h) = Preset == PresetKind.Preset128
+        // Vk01 ignores CustomWidth and CustomHeight entirely.
+        var (w, h) = Preset == PresetKind.Vk01
             ? (128, 160)
             : (CustomWidth, CustomHeight);
         // The pair is normalised so W is the short side: custom 200×100 returns (100, 200).
