@@ -29,7 +29,7 @@ public static class SizeEstimator
     {
         // Measured with ffmpeg 5.1 on lavfi testsrc2 scaled to 160×128 at 24 fps: a frame took
         // about 0.38 / √q bytes per pixel for q 2 to 10, and about 11% less with the soft filter.
-        var bytesPerFrame = width * height * 0.38 / Math.Sqrt(Math.Max(1, quality));
+        var bytesPerFrame = width * height * 0.38 / Math.Sqrt(quality);
         if (soft)
         {
             bytesPerFrame *= 0.89;
