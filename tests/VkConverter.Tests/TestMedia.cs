@@ -40,11 +40,8 @@ internal static class TestMedia
         return (info.Width, info.Height, result.StdOut);
     }
 
-    public static (byte R, byte G, byte B) Pixel((int Width, int Height, byte[] Rgb) image, int x, int y)
-    {
-        var at = (y * image.Width + x) * 3;
-        return (image.Rgb[at], image.Rgb[at + 1], image.Rgb[at + 2]);
-    }
+    public static byte Red((int Width, int Height, byte[] Rgb) image, int x, int y)
+        => image.Rgb[(y * image.Width + x) * 3];
 
     /// <summary>Keeps every report in order, on the reporting thread.</summary>
     public sealed class Recorder : IProgress<double>

@@ -71,9 +71,9 @@ public class ConverterTests
         var image = await DecodeAsync(await Converter.RenderPreviewAsync(Tools, plan, 0, CancellationToken.None));
 
         Assert.Equal((128, 160), (image.Width, image.Height));
-        Assert.Equal(Pixel(shown, 120, 10).R > 128, Pixel(image, 64, 10).R > 128);
-        Assert.Equal(Pixel(shown, 120, 310).R > 128, Pixel(image, 64, 150).R > 128);
-        Assert.NotEqual(Pixel(image, 64, 10).R > 128, Pixel(image, 64, 150).R > 128);
+        Assert.Equal(Red(shown, 120, 10) > 128, Red(image, 64, 10) > 128);
+        Assert.Equal(Red(shown, 120, 310) > 128, Red(image, 64, 150) > 128);
+        Assert.NotEqual(Red(image, 64, 10) > 128, Red(image, 64, 150) > 128);
     }
 
     [Fact]
@@ -86,9 +86,9 @@ public class ConverterTests
         var cropped = await DecodeAsync(await Converter.RenderPreviewAsync(Tools, crop, 0, CancellationToken.None));
         var padded = await DecodeAsync(await Converter.RenderPreviewAsync(Tools, fit, 0, CancellationToken.None));
 
-        Assert.True(Pixel(cropped, 80, 2).R > 200);
-        Assert.True(Pixel(padded, 80, 2).R < 30);
-        Assert.True(Pixel(padded, 80, 64).R > 200);
+        Assert.True(Red(cropped, 80, 2) > 200);
+        Assert.True(Red(padded, 80, 2) < 30);
+        Assert.True(Red(padded, 80, 64) > 200);
     }
 
     [Fact]
