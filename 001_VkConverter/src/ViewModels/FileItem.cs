@@ -48,6 +48,7 @@ public sealed class FileItem : ObservableObject
                 return;
             Raise(nameof(IsConverting));
             Raise(nameof(CanRedo));
+            Raise(nameof(IsPending));
             Raise(nameof(IsWarning));
             Raise(nameof(IsError));
             Raise(nameof(StateLabel));

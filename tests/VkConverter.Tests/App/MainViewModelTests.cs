@@ -37,9 +37,12 @@ public class MainViewModelTests
         Assert.Equal(vm.Items[0], vm.SelectedItem);
         Assert.StartsWith("320×240・0:02 → 160×128（横）", item.InfoText);
         Assert.True(vm.CanConvert);
+        var raised = new List<string?>();
+        item.PropertyChanged += (_, e) => raised.Add(e.PropertyName);
         await vm.ConvertPendingAsync();
 
         Assert.Equal(ItemState.Done, item.State);
+        Assert.Contains(nameof(FileItem.IsPending), raised);
         Assert.Equal(Path.Combine(folder, "out", "clip_24fps.mjpeg"), item.OutputPath);
         Assert.True(File.Exists(item.OutputPath));
         Assert.Equal(48, item.Stats!.Frames);
