@@ -131,7 +131,12 @@ public sealed class DeviceViewModel : ObservableObject
         Raise(nameof(SelectedDrive));
         var again = Drives.FirstOrDefault(d => d.RootPath == previous);
         if (again is not null)
-            SelectedDrive = again;
+        {
+            // The same card is selected again without going through the setter, so a target
+            // edited to a folder on it is kept.
+            _selectedDrive = again;
+            Raise(nameof(SelectedDrive));
+        }
         else if (previous is not null && TargetPath == previous)
             TargetPath = "";
         else if (TargetPath.Length == 0 && Drives.Count == 1)
