@@ -663,7 +663,20 @@ public sealed class MainViewModel : ObservableObject
     // MARK: プレビュー
 
     private Bitmap? _previewImage;
-    public Bitmap? PreviewImage { get => _previewImage; private set { if (Set(ref _previewImage, value)) Raise(nameof(HasPreview)); } }
+    public Bitmap? PreviewImage
+    {
+        get => _previewImage;
+        private set
+        {
+            var old = _previewImage;
+            if (Set(ref _previewImage, value))
+            {
+                // The view has moved to the new image, so the replaced one's native memory is freed.
+                old?.Dispose();
+                Raise(nameof(HasPreview));
+            }
+        }
+    }
     public bool HasPreview => PreviewImage is not null;
 
     public double PreviewWidth { get => _previewWidth; private set => Set(ref _previewWidth, value); }
