@@ -716,7 +716,7 @@ public sealed class MainViewModel : ObservableObject
             // slider 0.5 give 20 s.
             var position = offset + (plan.ExpectedSeconds ?? 0) * Math.Clamp(PreviewPosition, 0, 0.98);
 
-            var png = await Task.Run(() => Converter.RenderPreviewAsync(_tools, plan, position, cts.Token),
+            var jpeg = await Task.Run(() => Converter.RenderPreviewAsync(_tools, plan, position, cts.Token),
                 CancellationToken.None);
             // The token is checked again after the await, because a newer request may have started
             // while ffmpeg was running.
@@ -725,7 +725,7 @@ public sealed class MainViewModel : ObservableObject
                 return;
             }
 
-            var bitmap = new Bitmap(new MemoryStream(png));
+            var bitmap = new Bitmap(new MemoryStream(jpeg));
             // Integer division gives a whole-number zoom into a 320-pixel box, at least 1. For
             // example, 128×160 gives min(2, 2) = 2. An output over 320 gives zoom 1, and the fit
             // factor below then shrinks it.
@@ -736,7 +736,7 @@ public sealed class MainViewModel : ObservableObject
             PreviewImage = bitmap;
             var how = fit < 1 ? "縮小して表示" : $"{zoom} 倍で表示";
             PreviewText = $"{plan.OutputWidth}×{plan.OutputHeight}（{how}）・" +
-                          $"{TimeSpec.Format(position)} の位置・このフレーム {SizeEstimator.FormatBytes(png.LongLength)}";
+                          $"{TimeSpec.Format(position)} の位置・このフレーム {SizeEstimator.FormatBytes(jpeg.LongLength)}";
         }
         catch (OperationCanceledException)
         {
