@@ -626,7 +626,7 @@ public sealed class MainViewModel : ObservableObject
     private static void Describe(FileItem item, ConversionPlan plan, MjpegStats stats)
     {
         var file = $"{Path.GetFileName(plan.OutputPath)}　{SizeEstimator.FormatBytes(stats.FileBytes)}・" +
-                   $"{stats.Frames} フレーム・最大 {SizeEstimator.FormatBytes((long)stats.MaxFrameBytes)}/フレーム";
+                   $"{stats.Frames} フレーム・最大 {SizeEstimator.FormatBytes(stats.MaxFrameBytes)}/フレーム";
         item.LowerQualityLabel = "";
 
         // A frame over 64KB is checked before the too-small case, because such a frame cannot be
