@@ -505,7 +505,7 @@ public sealed class MainViewModel : ObservableObject
         var current = item.QualityOverride ?? CurrentSettings.Quality;
         // A larger number means lower quality. It is capped at 10, so repeated retries stop at 10,
         // for example 9 → 10 → 10.
-        item.QualityOverride = Math.Min(10, current + 1);
+        item.QualityOverride = Math.Min(ConvertSettings.MaxQuality, current + 1);
         return ConvertAsync(new List<FileItem> { item });
     }
 
@@ -637,10 +637,10 @@ public sealed class MainViewModel : ObservableObject
             var quality = plan.Settings.Quality;
             item.Message = file +
                            $"\n64KB を超えるフレームが {stats.OversizeFrames} 枚あります。本体はこのフレームを表示できません。" +
-                           (quality < 10
+                           (quality < ConvertSettings.MaxQuality
                                ? "画質を 1 段下げて作り直してください。"
                                : "fps はそのままで、やわらかめを ON にするか、出力の大きさを小さくしてください。");
-            if (quality < 10)
+            if (quality < ConvertSettings.MaxQuality)
             {
                 item.LowerQualityLabel = $"画質 {quality + 1} で作り直す";
             }
