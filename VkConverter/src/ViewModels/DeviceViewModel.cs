@@ -414,7 +414,7 @@ public sealed class DeviceViewModel : ObservableObject
     private void Push(string key, decimal? value, int fallback)
         => Push(key, ((int)(value ?? fallback)).ToString());
 
-    private string ConfigPath => Path.Combine(TargetPath, "config.txt");
+    private string ConfigPath => Path.Combine(TargetPath, DeviceConfig.FileName);
 
     /// <summary>自分で決めた既定値が保存されているか。</summary>
     public bool HasUserDefault => File.Exists(_defaultConfigPath);
